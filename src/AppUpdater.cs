@@ -24,7 +24,7 @@ sealed partial class AppUpdater(string channel, string executable, Action<Action
     /// </summary>
     internal static string FormatDisplayVersion(Version version) => version.Major > 2 || (version.Major == 2 && version.Minor >= 2) ? FormattableString.Invariant($"{version.Major}.{version.Minor:00}") : version.ToString(2);
     internal static string VersionsRoot(string channel) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Citadel", "Versions", channel);
-    internal async Task CheckAsync(Form owner, bool interactive, Func<bool>? canRestart = null, Func<Task>? updateOlderFolder = null) {
+    internal async Task CheckAsync(Form owner, bool interactive = false, Func<bool>? canRestart = null, Func<Task>? updateOlderFolder = null) {
         // The private tuner build can neither see a release nor apply one over itself
         if (!Enabled) {
             if (interactive) ShowDialog(owner, "Private tuner", "Update this build using the private tuner release ZIP.");
@@ -39,7 +39,7 @@ sealed partial class AppUpdater(string channel, string executable, Action<Action
             // applies per request.
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(6));
             using var response = await Http.GetAsync(new Uri(Feed, $"{_channel}/latest.json"), HttpCompletionOption.ResponseHeadersRead, timeout.Token); response.EnsureSuccessStatusCode();
-            await using var feedStream = await response.Content.ReadAsStreamAsync(timeout.Token);
+            using var feedStream = await response.Content.ReadAsStreamAsync(timeout.Token);
             // The manifest is capped at 64 KiB before it is parsed.
             using var manifest = new MemoryStream(); await CopyBoundedAsync(feedStream, manifest, 65536, timeout.Token);
             var release = Verify(manifest.ToArray()); var available = Version.Parse(release.Version);
@@ -108,13 +108,13 @@ sealed partial class AppUpdater(string channel, string executable, Action<Action
         var root = VersionsRoot(_channel); var staged = Path.Combine(root, Guid.NewGuid().ToString("N")); Directory.CreateDirectory(staged);
         try {
             var archive = Path.Combine(staged, "package.zip");
-            await using (var destination = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true)) {
+            using (var destination = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true)) {
                 var remaining = release.Size; var part = 0;
                 while (remaining > 0) {
                     // Example: 20 MiB gives parts 0, 1 and 2 of 8, 8 and 4 MiB.
                     var expected = Math.Min(remaining, PartSize);
                     using var response = await Http.GetAsync(new Uri(Feed, $"{_channel}/{release.Version}/part-{part}"), HttpCompletionOption.ResponseHeadersRead, token); response.EnsureSuccessStatusCode();
-                    await using var source = await response.Content.ReadAsStreamAsync(token);
+                    using var source = await response.Content.ReadAsStreamAsync(token);
                     // A part longer than expected fails inside CopyBoundedAsync. A shorter one
                     // fails on this position check.
                     var start = destination.Position; await CopyBoundedAsync(source, destination, expected, token); if (destination.Position - start != expected) throw new IOException("An update part was incomplete.");
@@ -123,7 +123,7 @@ sealed partial class AppUpdater(string channel, string executable, Action<Action
                     remaining -= expected; progress.Report((int)((release.Size - remaining) * 100 / release.Size)); part++;
                 }
             }
-            await using (var final = File.OpenRead(archive)) {
+            using (var final = File.OpenRead(archive)) {
                 // The length and SHA-256 of the whole file are checked before anything is
                 // extracted.
                 if (final.Length != release.Size || !CryptographicOperations.FixedTimeEquals(await SHA256.HashDataAsync(final, token), Convert.FromHexString(release.Sha256!))) throw new CryptographicException("The downloaded update did not match its signed checksum.");
@@ -247,6 +247,6 @@ sealed partial class AppUpdater(string channel, string executable, Action<Action
     /// </summary>
     static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(5) };
     bool busy;
-    static readonly Uri Feed = new("https://updates.companion-host.example/");
+    static readonly Uri Feed = new(Environment.GetEnvironmentVariable("RENDAFEN_UPDATE_FEED") ?? "https://updates.companion-host.example/");
     sealed record Release(string Channel, string Version, string? Notes, string? Sha256, long Size);
 }

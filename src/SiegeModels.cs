@@ -30,3 +30,4 @@ public sealed record SiegeAdsSensitivity(SiegeAdsMode Mode, int? OneX, int? TwoP
     [JsonIgnore]
     internal bool IsValid => Enum.IsDefined(Mode) && OneX is null or >= 0 && TwoPointFiveX is null or >= 0 && Multiplier is null or > 0 && (Mode != default || OneX == TwoPointFiveX);
 }
+public enum SiegeAdsMode { Standard = 0, Advanced = 1 }

@@ -190,7 +190,7 @@ sealed class CompanionForm : Form
             Dock = DockStyle.Fill,
             Margin = new Padding(0, 3, 0, 0)
         };
-        check.Click += (_, _) => updater.CheckAsync(this, manual: true);
+        check.Click += (_, _) => updater.CheckAsync(this, interactive: true);
         updates.Controls.Add(check, 1, 0);
         panel.Controls.Add(updates, 0, 3);
 
@@ -232,7 +232,7 @@ sealed class CompanionForm : Form
                 }
             });
         menu.Items.Add("Open Companion", null, (_, _) => Restore());
-        menu.Items.Add("Check for updates", null, (_, _) => { Restore(); updater.CheckAsync(this, manual: true); });
+        menu.Items.Add("Check for updates", null, (_, _) => { Restore(); updater.CheckAsync(this, interactive: true); });
         menu.Items.Add("Exit", null, (_, _) => Close());
 
         tray = new NotifyIcon

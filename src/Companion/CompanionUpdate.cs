@@ -35,7 +35,7 @@ internal static class CompanionUpdate
             string source = Environment.ProcessPath ??
                 throw new IOException("The downloaded executable is unavailable.");
             string cache = Path.TrimEndingDirectorySeparator(
-                Path.GetFullPath(AppUpdater.VersionsRoot("rendafen")));
+                Path.GetFullPath(AppUpdater.VersionsRoot(ProductEdition.CompanionUpdateChannel)));
             // The separator is appended so that a sibling folder whose name only begins with the
             // cache name does not pass. For example, with cache "C:\v", the source "C:\v2\a.exe"
             // is rejected.

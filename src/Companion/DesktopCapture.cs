@@ -15,6 +15,19 @@ internal sealed class DesktopCapture : IDisposable
     private readonly int height;
     private string? previousImage;
 
+    /// <summary>
+    /// Captures the whole first display of the first graphics card, resized to width x height.
+    /// </summary>
+    internal DesktopCapture(int width, int height)
+    {
+        this.width = width;
+        this.height = height;
+        service = new DX11ScreenCaptureService();
+        Display display = service.GetDisplays(service.GetGraphicsCards().First()).First();
+        capture = service.GetScreenCapture(display);
+        zone = capture.RegisterCaptureZone(0, 0, display.Width, display.Height);
+    }
+
     internal string? Capture()
     {
         // When no new frame is captured, the last image is returned. This is null until the first
@@ -29,7 +42,7 @@ internal sealed class DesktopCapture : IDisposable
                 zone.Height, zone.Width, MatType.CV_8UC4, raw);
             using var resized = new Mat();
             using var bgr = new Mat();
-            Cv2.Resize(frame, resized, new Size(width, height),
+            Cv2.Resize(frame, resized, new OpenCvSharp.Size(width, height),
                 interpolation: InterpolationFlags.Linear);
             // JPEG has no alpha channel, so the fourth channel is dropped before encoding at
             // quality 75.

@@ -74,8 +74,8 @@ static class Program
         }
 
         using var client = new LicenseClient(
-            new Uri("https://api.licensing.example/"),
-            "-----BEGIN PUBLIC KEY-----\n<LICENSE_PUBLIC_KEY>\n-----END PUBLIC KEY-----",
+            new Uri(Environment.GetEnvironmentVariable("RENDAFEN_LICENSE_SERVER") ?? LicenseTrust.ServerUrl),
+            LicenseTrust.PublicKeyPem,
             new ActivationStore(
                 Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
