@@ -8,7 +8,7 @@ sealed partial class AppUpdater {
     /// a shell (no WScript.Shell) or without a shortcut there is nothing to update.
     /// </summary>
     static void UpdateCitadelShortcut(string? executable) {
-        var shellType = executable == null ? null : Type.GetTypeFromProgID("WScript.Shell");
+        var shellType = executable == null || Environment.OSVersion.Platform != PlatformID.Win32NT ? null : Type.GetTypeFromProgID("WScript.Shell");
         var link = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), AppBranding.Name + ".lnk");
         if (shellType == null || !File.Exists(link)) return;
         var shell = Activator.CreateInstance(shellType)!;

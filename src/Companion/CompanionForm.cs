@@ -292,8 +292,8 @@ sealed class CompanionForm : Form
 
     private void MinimizeToTray()
     {
-        Hide();
         ShowInTaskbar = false;
+        Hide();
         WindowState = FormWindowState.Normal;
     }
 

@@ -2,6 +2,7 @@
 // registry serves: only the members DesktopCapture calls. It captures the X screen with
 // Graphics.CopyFromScreen into BGRA bytes; a frame identical to the last one counts as no new frame.
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 
 namespace ScreenCapture.NET;
 
@@ -16,6 +17,19 @@ public sealed record Display(int Index, string DeviceName, int Width, int Height
 
 public sealed class DX11ScreenCaptureService : IDisposable
 {
+    /// <summary>
+    /// Under Mono, libgdiplus has already loaded the system libjpeg, whose symbols would take the
+    /// place of the copy inside OpenCvSharp's native library and crash its JPEG encoder. Loading
+    /// that library first with RTLD_NOW | RTLD_DEEPBIND keeps its own symbols for itself.
+    /// </summary>
+    static DX11ScreenCaptureService()
+    {
+        string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libOpenCvSharpExtern.so");
+        if (File.Exists(path)) dlopen(path, 0x2 | 0x8);
+    }
+
+    [DllImport("libdl.so.2")] private static extern IntPtr dlopen(string path, int flags);
+
     public IEnumerable<GraphicsCard> GetGraphicsCards() => [new GraphicsCard(0, "X display")];
 
     public IEnumerable<Display> GetDisplays(GraphicsCard graphicsCard) =>
