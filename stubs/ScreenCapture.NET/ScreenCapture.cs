@@ -18,13 +18,15 @@ public sealed record Display(int Index, string DeviceName, int Width, int Height
 public sealed class DX11ScreenCaptureService : IDisposable
 {
     /// <summary>
-    /// Under Mono, libgdiplus has already loaded the system libjpeg, whose symbols would take the
-    /// place of the copy inside OpenCvSharp's native library and crash its JPEG encoder. Loading
-    /// that library first with RTLD_NOW | RTLD_DEEPBIND keeps its own symbols for itself.
+    /// OpenCvSharp's native library carries its own libjpeg under the same symbol names as the
+    /// system libjpeg that libgdiplus uses; mixed up, either JPEG coder crashes. So the system one
+    /// is bound to itself first (RTLD_NOW | RTLD_GLOBAL), then OpenCvSharp's is loaded before Mono
+    /// loads it, keeping its own symbols for itself (RTLD_NOW | RTLD_DEEPBIND).
     /// </summary>
     static DX11ScreenCaptureService()
     {
         string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libOpenCvSharpExtern.so");
+        dlopen("libjpeg.so.62", 0x2 | 0x100);
         if (File.Exists(path)) dlopen(path, 0x2 | 0x8);
     }
 
