@@ -274,8 +274,12 @@ public class LicensingDesktopTests
     [Fact]
     public void Companion_dialog_shows_the_sign_in_hint_when_the_licence_is_refused()
     {
+        // Mono runs every WindowsFormsSynchronizationContext on the thread of the first control, so
+        // the dialog's awaits come back through a queue that this thread runs.
         var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var context = new QueueContext();
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(context);
         try
         {
             using var server = new StatusServer(403);
@@ -290,6 +294,7 @@ public class LicensingDesktopTests
                 while (HintLabels(dialog) < 2 && watch.Elapsed < TimeSpan.FromSeconds(10))
                 {
                     Application.DoEvents();
+                    context.Run();
                     Thread.Sleep(20);
                 }
 
@@ -297,7 +302,18 @@ public class LicensingDesktopTests
             }
             finally { dialog.Close(); }
         }
-        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+            WindowsFormsSynchronizationContext.AutoInstall = true;
+        }
+    }
+
+    sealed class QueueContext : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> work = new();
+        public override void Post(SendOrPostCallback callback, object? state) => work.Enqueue((callback, state));
+        public void Run() { while (work.TryDequeue(out var item)) item.Callback(item.State); }
     }
 
     static int HintLabels(Control parent) => parent.Controls.Cast<Control>()
