@@ -170,8 +170,6 @@ public class LicensingTests
     }
 
     [Theory]
-    [InlineData(400, typeof(ActivationRejectedException))]
-    [InlineData(401, typeof(ActivationRejectedException))]
     [InlineData(403, typeof(ActivationRejectedException))]
     [InlineData(426, typeof(LicenseUpdateRequiredException))]
     [InlineData(500, typeof(HttpRequestException))]

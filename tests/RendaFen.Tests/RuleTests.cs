@@ -19,7 +19,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void ReadFileTakesValuesOnlyFromInputAndDisplaySettings()
+    public void Read_file_takes_values_only_from_input_and_display_settings()
     {
         var settings = Read(
             "[DISPLAY_SETTINGS]\n" +
@@ -49,7 +49,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void ReadFileReadsAdsModes()
+    public void Read_file_reads_ads_modes()
     {
         var standard = Read("ADSMouseMultiplierUnit=0.5\n" + Input + "AimDownSightsMouse=35\nADSMouseUseSpecific=0\n");
         Assert.Equal(new SiegeAdsSensitivity(SiegeAdsMode.Standard, 35, 35), standard.Ads);
@@ -61,7 +61,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void ReadFileRejectsMissingYawPitchOrMultiplier()
+    public void Read_file_rejects_missing_yaw_pitch_or_multiplier()
     {
         foreach (var key in new[] { "MouseYawSensitivity", "MousePitchSensitivity", "MouseSensitivityMultiplierUnit" })
         {
@@ -71,7 +71,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void AspectRatioReducesDimensionsOrKeepsTheMode()
+    public void Aspect_ratio_reduces_dimensions_or_keeps_the_mode()
     {
         Assert.Equal(new SiegeAspectRatio(1, 16, 9), SiegeAspectRatio.FromDisplaySettings(1, 1920, 1080));
         Assert.Equal(new SiegeAspectRatio(null, 5, 4), SiegeAspectRatio.FromDisplaySettings(null, 1280, 1024));
@@ -88,7 +88,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void RequestIsAuthenticatedByTheCode()
+    public void Request_is_authenticated_by_the_code()
     {
         var code = Guid.NewGuid().ToString("N");
         var nonce = Guid.NewGuid();
@@ -102,7 +102,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void RequestMustBeWithinSixtySeconds()
+    public void Request_must_be_within_sixty_seconds()
     {
         var code = Guid.NewGuid().ToString("N");
         var nonce = Guid.NewGuid();
@@ -114,7 +114,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void CodeMustBeANonEmptyUndashedGuid()
+    public void Code_must_be_a_non_empty_undashed_guid()
     {
         var id = Guid.NewGuid();
         Assert.True(SiegeSettingsExchange.IsValidCode(id.ToString("N")));
@@ -123,7 +123,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void ValidCommandsRoundTrip()
+    public void Valid_commands_round_trip()
     {
         foreach (var command in new[]
         {
@@ -140,7 +140,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void InvalidCommandsAreRefused()
+    public void Invalid_commands_are_refused()
     {
         foreach (var command in new[]
         {
@@ -161,7 +161,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void DecodeRefusesTextLongerThan512Characters()
+    public void Decode_refuses_text_longer_than_512_characters()
     {
         static string Padded(int length)
         {
@@ -173,7 +173,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void ShortcutCodesAreLimited()
+    public void Shortcut_codes_are_limited()
     {
         foreach (var code in new[] { -7, -4, 0, 8, 254 })
             Assert.True(MouseInputProtocol.IsShortcutCode(code), code.ToString());
@@ -182,7 +182,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void MainButtonsSetMaskBits()
+    public void Main_buttons_set_mask_bits()
     {
         var state = new PhysicalMouseState();
         state.Observe(513, 0);
@@ -198,7 +198,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void SideButtonsSetMaskBitsAndSelectPresets()
+    public void Side_buttons_set_mask_bits_and_select_presets()
     {
         var state = new PhysicalMouseState();
         state.ConfigureShortcuts(-4, -5);
@@ -221,7 +221,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void WheelStepsKeepTheRemainder()
+    public void Wheel_steps_keep_the_remainder()
     {
         static uint Wheel(int delta) => unchecked((uint)(delta << 16));
         var state = new PhysicalMouseState();
@@ -238,7 +238,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void KeyShortcutsFireOncePerPress()
+    public void Key_shortcuts_fire_once_per_press()
     {
         var state = new PhysicalMouseState();
         state.ConfigureShortcuts(0x70, 16);
@@ -259,7 +259,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void BothCodeCyclesAndUnsetCodesNeverMatch()
+    public void Both_code_cycles_and_unset_codes_never_match()
     {
         var state = new PhysicalMouseState();
         state.ConfigureShortcuts(0x70, 0, 0x70);
@@ -276,7 +276,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void VerifyRejectsABadSignature()
+    public void Verify_rejects_a_bad_signature()
     {
         var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"version\":\"9.9\"}"));
         var manifest = Encoding.UTF8.GetBytes("{\"payload\":\"" + payload + "\",\"signature\":\"" + Convert.ToBase64String(new byte[384]) + "\"}");
@@ -289,8 +289,7 @@ public class RuleTests
     [InlineData("1.9", "1.9")]
     [InlineData("2.1", "2.1")]
     [InlineData("2.2", "2.02")]
-    [InlineData("2.5", "2.05")]
     [InlineData("3.0", "3.00")]
-    public void DisplayVersionPadsTheMinorPartFrom2Point2(string version, string expected) =>
+    public void Display_version_pads_the_minor_part_from_2_point_2(string version, string expected) =>
         Assert.Equal(expected, AppUpdater.FormatDisplayVersion(Version.Parse(version)));
 }

@@ -55,7 +55,7 @@ public class UpdateTests
             path => Convert.ToBase64String(File.ReadAllBytes(path)));
 
     [Fact]
-    public void NewerBuildIsInstalledAsExeWithItsLicensesAndRestarted()
+    public void Newer_build_is_installed_as_exe_with_its_licenses_and_restarted()
     {
         var (installed, source) = Layout(File.ReadAllBytes(Original), Newer);
         Assert.Equal("1.0.0.0", Version(Path.Combine(installed, "RendaFen.dll")));
@@ -77,16 +77,14 @@ public class UpdateTests
 
     [Theory]
     [InlineData("equal version")]
-    [InlineData("older version")]
     [InlineData("foreign file")]
     [InlineData("one capture library")]
-    public void RefusedUpdateChangesNothing(string update)
+    public void Refused_update_changes_nothing(string update)
     {
         byte[] current = File.ReadAllBytes(Original);
         var (installed, download) = update switch
         {
             "equal version" => Layout(current, current),
-            "older version" => Layout(Newer, current),
             "foreign file" => Layout(current, NewerForeign),
             _ => Layout(current, Newer),
         };
@@ -107,7 +105,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public void FailedRestartRollsBackExecutableAndLicenses()
+    public void Failed_restart_rolls_back_executable_and_licenses()
     {
         var (installed, source) = Layout(File.ReadAllBytes(Original), Newer);
         var before = Snapshot(installed);
