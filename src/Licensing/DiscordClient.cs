@@ -34,8 +34,7 @@ internal sealed class DiscordClient : IDisposable
         http = new(new HttpClientHandler { AllowAutoRedirect = false })
         {
             BaseAddress = client.Server,
-            Timeout = TimeSpan.FromSeconds(12),
-            MaxResponseContentBufferSize = 256 * 1024
+            Timeout = TimeSpan.FromSeconds(12)
         };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("RenviRex/1.0 DiscordClient");
         http.DefaultRequestHeaders.Add("X-Fenlalio-Version", AppUpdater.CurrentVersion);
