@@ -150,22 +150,26 @@ internal sealed class DiscordClient : IDisposable
         };
         if (session is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.Token);
         var response = await http.SendAsync(request, token);
-        switch (response.StatusCode)
+        try
         {
-            case HttpStatusCode.Unauthorized:
-                response.Dispose();
-                Drop();
-                throw SignInRequired();
-            case HttpStatusCode.Forbidden:
-                response.Dispose();
-                throw new DiscordLicenseNeededException("This Discord account has no active Contesso license.");
-            case HttpStatusCode.UpgradeRequired:
-                response.Dispose();
-                throw new LicenseUpdateRequiredException();
+            switch (response.StatusCode)
+            {
+                case HttpStatusCode.Unauthorized:
+                    Drop();
+                    throw SignInRequired();
+                case HttpStatusCode.Forbidden:
+                    throw new DiscordLicenseNeededException("This Discord account has no active Contesso license.");
+                case HttpStatusCode.UpgradeRequired:
+                    throw new LicenseUpdateRequiredException();
+            }
+            response.EnsureSuccessStatusCode();
+            return response;
         }
-        try { response.EnsureSuccessStatusCode(); }
-        catch { response.Dispose(); throw; }
-        return response;
+        catch
+        {
+            response.Dispose();
+            throw;
+        }
     }
 
     private Exception SignInRequired() => product == "companion"
