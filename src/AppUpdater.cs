@@ -35,8 +35,8 @@ sealed partial class AppUpdater(string channel, string executable, Action<Action
         busy = true;
         UpdateStageChanged?.Invoke("Checking for updates…");
         try {
-            // One token bounds the manifest and every part together. The client's 5-minute timeout
-            // applies per request.
+            // The token bounds the manifest alone, so the prompt's wait does not count against a
+            // download. The client's 5-minute timeout applies per request, and Cancel ends a download.
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(6));
             using var response = await Http.GetAsync(new Uri(Feed, $"{_channel}/latest.json"), HttpCompletionOption.ResponseHeadersRead, timeout.Token); response.EnsureSuccessStatusCode();
             using var feedStream = await response.Content.ReadAsStreamAsync(timeout.Token);
@@ -55,7 +55,7 @@ sealed partial class AppUpdater(string channel, string executable, Action<Action
             if (!ShowDialog(owner, "Version " + FormatDisplayVersion(available) + " is available", release.Notes, "Update and restart")) return;
             UpdateStageChanged?.Invoke("Downloading the update…");
             var appName = _channel == "rendafen" || _channel.StartsWith("companion", StringComparison.Ordinal) ? "RendaFen" : "Fenlalio";
-            var path = await DownloadWithProgressAsync(owner, available, timeout.Token, (token, progress) => DownloadAsync(release, token, new Progress<int>(percent => { progress.Report(percent); UpdateStageChanged?.Invoke(percent == 100 ? "Verifying the signed update…" : $"Downloading · {percent}%"); })), appName);
+            var path = await DownloadWithProgressAsync(owner, available, CancellationToken.None, (token, progress) => DownloadAsync(release, token, new Progress<int>(percent => { progress.Report(percent); UpdateStageChanged?.Invoke(percent == 100 ? "Verifying the signed update…" : $"Downloading · {percent}%"); })), appName);
             if (path == null || owner.IsDisposed) return;
             // Declining leaves the verified version folder on disk.
             if (canRestart?.Invoke() == false) { ShowDialog(owner, "Restart deferred", "Finish the active operation before restarting."); return; }

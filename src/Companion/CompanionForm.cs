@@ -248,15 +248,16 @@ sealed class CompanionForm : Form
 
         Shown += (_, _) =>
         {
+            bool faulted = false;
             try { if (this.lease is null || this.lease.Data.Tier == "smart_ai_rcs") smartAi = new SmartAiServer(message => Program.WriteFault(message)); }
-            catch (Exception ex) when (ex is IOException or System.Security.Cryptography.CryptographicException or UnauthorizedAccessException) { ReportFault(ex); }
+            catch (Exception ex) when (ex is IOException or System.Security.Cryptography.CryptographicException or UnauthorizedAccessException) { ReportFault(ex); pause.Text = "Resume"; faulted = true; }
             if (discord is not null)
             {
                 licenseTimer = new() { Interval = 30000 };
                 licenseTimer.Tick += async (_, _) => await CheckLicenseAsync();
                 licenseTimer.Start();
             }
-            StartRelay();
+            if (!faulted) StartRelay();
             updater.CheckAsync(this);
         };
     }
