@@ -123,10 +123,10 @@ sealed partial class AppUpdater(string channel, string executable, Action<Action
                     remaining -= expected; progress.Report((int)((release.Size - remaining) * 100 / release.Size)); part++;
                 }
             }
-            using (var final = File.OpenRead(archive)) {
+            using (var package = File.OpenRead(archive)) {
                 // The length and SHA-256 of the whole file are checked before anything is
                 // extracted.
-                if (final.Length != release.Size || !CryptographicOperations.FixedTimeEquals(await SHA256.HashDataAsync(final, token), Convert.FromHexString(release.Sha256!))) throw new CryptographicException("The downloaded update did not match its signed checksum.");
+                if (package.Length != release.Size || !CryptographicOperations.FixedTimeEquals(await SHA256.HashDataAsync(package, token), Convert.FromHexString(release.Sha256!))) throw new CryptographicException("The downloaded update did not match its signed checksum.");
             }
             var extracted = Path.Combine(staged, "app"); await Task.Run(() => ZipFile.ExtractToDirectory(archive, extracted), token);
             // If the configured name is absent, fall back to the channel's default executable
@@ -134,7 +134,7 @@ sealed partial class AppUpdater(string channel, string executable, Action<Action
             var executable = Path.Combine(extracted, _executable); if (!File.Exists(executable)) { var companionExecutable = Path.Combine(extracted, _channel == "rendafen" || _channel.StartsWith("companion", StringComparison.Ordinal) ? "CitadelMediaPlayer.exe" : "Citadel.exe"); if (File.Exists(companionExecutable)) executable = companionExecutable; }
             if (!File.Exists(executable)) throw new IOException("The update package is missing its executable.");
             // VersionsRoot names the version folder, so one older install can self update without colliding with another
-            var final2 = Path.Combine(root, release.Version + "-" + Path.GetFileName(staged)); Directory.Move(extracted, final2); return Path.Combine(final2, Path.GetFileName(executable));
+            var versionFolder = Path.Combine(root, release.Version + "-" + Path.GetFileName(staged)); Directory.Move(extracted, versionFolder); return Path.Combine(versionFolder, Path.GetFileName(executable));
         } finally { Directory.Delete(staged, true); }
     }
     static async Task CopyBoundedAsync(Stream source, Stream destination, long maximum, CancellationToken token) {
@@ -220,7 +220,7 @@ sealed partial class AppUpdater(string channel, string executable, Action<Action
         // The icon is disposed once copied. The bitmap goes with the picture box.
         using var icon = AppBranding.CreateIcon(); var logo = new PictureBox { Size = new Size(30, 30), SizeMode = PictureBoxSizeMode.Zoom, Image = icon.ToBitmap(), Margin = new Padding(0, 1, 9, 0) }; logo.Disposed += (_, _) => logo.Image?.Dispose(); logoRow.Controls.Add(logo);
         var brand = AppTheme.Label("UPDATES", 9.5f, true); brand.ForeColor = AppTheme.Accent; brand.Size = new Size(80, 30); logoRow.Controls.Add(brand);
-        // 2.8: the window no longer has a solid edge outline and the update page follows the app's layered backgrounds
+        // The window has no solid edge outline, and the update page follows the app's layered backgrounds
         layout.Controls.Add(logoRow, 0, 0);
         layout.Controls.Add(AppTheme.Label(title, 21, true), 0, 1);
         layout.Controls.Add(new ReleaseNotesPanel(message) { Dock = DockStyle.Fill }, 0, 2);
@@ -236,7 +236,7 @@ sealed partial class AppUpdater(string channel, string executable, Action<Action
         return window;
     }
     void Launch(string? executable) {
-        if (_installInPlace != null) { _installInPlace(executable!); return; }  // 2.5: rotate the pinned app folder instead of running from a side folder
+        if (_installInPlace != null) { _installInPlace(executable!); return; }  // Rotates the pinned app folder instead of running from a side folder
         if (_channel == "fenlalio") UpdateCitadelShortcut(executable);
         // The handle is released at once; the new process is not waited on.
         using var _ = Process.Start(new ProcessStartInfo(executable!) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(executable) })!;
