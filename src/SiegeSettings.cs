@@ -103,25 +103,25 @@ public sealed record SiegeSensitivity(
             ? "ADSMouseSensitivityGlobal"
             : "AimDownSightsMouse";
         var ads1x = ReadInteger(adsKey);
-        var ads2x = ReadInteger("ADSMouseSensitivity2xHalf");
+        var ads2xHalf = ReadInteger("ADSMouseSensitivity2xHalf");
         var adsMultiplier = ReadPositiveDecimal("ADSMouseMultiplierUnit");
         // Mode 0 uses the single ADS value for both 1x and 2x. Mode 1 reads ADSMouseSensitivity1x
         // and ADSMouseSensitivity2xHalf. A missing or other value leaves Ads null.
-        var adsMode = ReadInteger("ADSMouseUseSpecific") switch
+        var ads = ReadInteger("ADSMouseUseSpecific") switch
         {
             0 => new SiegeAdsSensitivity(SiegeAdsMode.Standard, ads1x, ads1x, adsMultiplier),
-            1 => new SiegeAdsSensitivity(SiegeAdsMode.Advanced, ReadInteger("ADSMouseSensitivity1x"), ads2x, adsMultiplier),
+            1 => new SiegeAdsSensitivity(SiegeAdsMode.Advanced, ReadInteger("ADSMouseSensitivity1x"), ads2xHalf, adsMultiplier),
             _ => null
         };
 
-        var dpi = ReadPositiveDecimal("MouseSensitivityMultiplierUnit");
+        var multiplier = ReadPositiveDecimal("MouseSensitivityMultiplierUnit");
         // Missing values become 0, so IsValid rejects them below.
         var settings = new SiegeSensitivity(
             ReadInteger("MouseYawSensitivity") ?? 0,
             ReadInteger("MousePitchSensitivity") ?? 0,
-            dpi ?? 0m)
+            multiplier ?? 0m)
         {
-            Ads = adsMode
+            Ads = ads
         };
         // FOV must lie strictly between 0 and 180. Anything else, including a missing key, becomes
         // null rather than an error.
