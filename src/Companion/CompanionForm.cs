@@ -21,7 +21,7 @@ sealed class CompanionForm : Form
     private CancellationTokenSource? lifetime;
     private readonly ModernButton pause;
     private readonly AppUpdater updater = new(
-        "contesso-companion",
+        ProductEdition.CompanionUpdateChannel,
         "ContessoCompanion.exe",
         Program.LaunchAfterExit,
         CompanionUpdate.StartInstaller) { Enabled = !ProductEdition.PrivateTuner };

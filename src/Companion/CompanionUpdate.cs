@@ -109,7 +109,7 @@ internal static class CompanionUpdate
         string staged = Path.Combine(folder, "Companion-update-" + id);
         string replacement = staged + ".tmp";
         string previous = staged + ".previous";
-        string target = Path.Combine(folder, "RendaFen.exe");
+        string target = Path.Combine(folder, AppBranding.CompanionExecutable);
         // When the installed file has another name, it ends up as RendaFen.exe. An existing
         // RendaFen.exe in the folder is refused rather than overwritten.
         bool rename = !string.Equals(target, destination, StringComparison.OrdinalIgnoreCase);

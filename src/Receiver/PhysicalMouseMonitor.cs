@@ -57,7 +57,7 @@ public sealed class PhysicalMouseState
                 // gives one step of -7 and leaves -10.
                 wheelRemainder %= 120;
                 for (int step = 0; step < Math.Abs(steps); step++)
-                    RequestShortcut(steps > 0 ? -6 : -7);
+                    RequestShortcut(steps > 0 ? MouseInputProtocol.WheelUp : MouseInputProtocol.WheelDown);
                 break;
         }
     }
